@@ -1,7 +1,6 @@
 using SolroVan.UvMeter.Lang;
 using NModbus;
 using NModbus.IO;
-using NModbus.Logging;
 using NModbus.Serial;
 using System;
 using System.Runtime.CompilerServices;
@@ -187,8 +186,8 @@ namespace SolroVan.UvMeter
         {
             if (_master == null) throw new InvalidOperationException(Resources.NotConnected);
 
-            // Unlike ReadRecordByIndex, this writes the index without the ToModbusOrder byte swap.
-            _master.WriteSingleRegister(_slave, REG_HOLDING_RECORD_INDEX, (ushort)index);
+            // Like ReadRecordByIndex, this writes the index with the ToModbusOrder byte swap.
+            _master.WriteSingleRegister(_slave, REG_HOLDING_RECORD_INDEX, ToModbusOrder((ushort)index));
             // The meter needs time to load the selected record; reading before ready could return
             // the previous one.
             if (!WaitReady(1000))
@@ -206,7 +205,7 @@ namespace SolroVan.UvMeter
         {
             if (_master == null) throw new InvalidOperationException(Resources.NotConnected);
 
-            await _master.WriteSingleRegisterAsync(_slave, REG_HOLDING_RECORD_INDEX, (ushort)index);
+            await _master.WriteSingleRegisterAsync(_slave, REG_HOLDING_RECORD_INDEX, ToModbusOrder((ushort)index));
             if (!await WaitReadyAsync(1000))
                 throw new ExecutionException();
 

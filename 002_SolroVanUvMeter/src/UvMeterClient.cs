@@ -1,7 +1,6 @@
 using SolroVan.UvMeter.Lang;
 using NModbus;
 using NModbus.IO;
-using NModbus.Logging;
 using NModbus.Serial;
 using System;
 using System.Diagnostics;
@@ -202,9 +201,8 @@ namespace SolroVan.UvMeter
             {
                 try
                 {
-                    // If the first try succeeds, the loop still runs again and reads the info a
-                    // second time.
                     _deviceInfo = GetDeviceInfo();
+                    break;
                 }
                 catch (TimeoutException ex)
                 {
@@ -239,6 +237,7 @@ namespace SolroVan.UvMeter
                 try
                 {
                     _deviceInfo = await GetDeviceInfoAsync();
+                    break;
                 }
                 catch (TimeoutException ex)
                 {
@@ -340,8 +339,8 @@ namespace SolroVan.UvMeter
         {
             if (_master == null)
                 throw new InvalidOperationException(Resources.NotConnected);
-            // integralTime is written as is, without ToModbusOrder; 0 is the default.
-            _master.WriteSingleRegister(_slave, REG_HOLDING_MEAS, integralTime);
+            // integralTime is byte-swapped like every other value; 0 is the default.
+            _master.WriteSingleRegister(_slave, REG_HOLDING_MEAS, ToModbusOrder(integralTime));
         }
 
         /// <summary>
@@ -352,7 +351,7 @@ namespace SolroVan.UvMeter
         {
             if (_master == null)
                 throw new InvalidOperationException(Resources.NotConnected);
-            return _master.WriteSingleRegisterAsync(_slave, REG_HOLDING_MEAS, integralTime);
+            return _master.WriteSingleRegisterAsync(_slave, REG_HOLDING_MEAS, ToModbusOrder(integralTime));
         }
 
         /// <summary>
