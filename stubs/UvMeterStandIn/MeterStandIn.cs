@@ -77,10 +77,11 @@ namespace UvMeterStandIn
                 }
                 catch (TimeoutException)
                 {
-                    _port.DiscardInBuffer();
+                    // A frame cut short: its bytes are dropped and the next frame starts afresh.
                 }
-                catch (Exception) when (!_port.IsOpen)
+                catch (Exception)
                 {
+                    // The port was closed or went away.
                     return;
                 }
             }
