@@ -189,7 +189,7 @@ namespace SolroVan.SerialStream.BleAdaptor
             Stopwatch sw = new Stopwatch();
             sw.Start();
             long timeout = ReadTimeout;
-            // The wait budget shrinks by elapsed time after each wake, so the total wait stays
+            // The wait budget is ReadTimeout less the time elapsed, so the total wait stays
             // near ReadTimeout even across several notifications.
             while (_receivedEvent.WaitOne((int)timeout))
             {
@@ -203,7 +203,7 @@ namespace SolroVan.SerialStream.BleAdaptor
                         break;
                     }
                 }
-                timeout -= sw.ElapsedMilliseconds;
+                timeout = ReadTimeout - sw.ElapsedMilliseconds;
                 // The loop only runs after at least one wake with data, so bytes is not empty
                 // here.
                 if (bytes.Last() == 0x0a || timeout <= 0)
@@ -264,7 +264,7 @@ namespace SolroVan.SerialStream.BleAdaptor
                 }
                 // Same shrinking budget as ReadLine; a timeout returns the short count, which may
                 // be zero.
-                timeout -= sw.ElapsedMilliseconds;
+                timeout = ReadTimeout - sw.ElapsedMilliseconds;
                 if (i == count || timeout <= 0)
                 {
                     break;

@@ -1,22 +1,28 @@
 using System;
+using System.Linq;
+using System.Threading.Tasks;
+using SolroVan.SerialStream.BleAdaptor;
 using SolroVan.UvMeter;
 
 namespace UvMeterExample
 {
     /// <summary>
-    /// Opens the meter on a serial port, prints its information, measures once and shows the newest stored record.
+    /// Opens the meter on a serial port, prints its information, measures once and shows the newest stored record;
+    /// with "ble" it finds the meter over BLE instead.
     /// </summary>
     public static class Program
     {
-        public static int Main(string[] args)
+        public static async Task<int> Main(string[] args)
         {
             if (args.Length != 1)
             {
-                Console.Error.WriteLine("usage: UvMeterExample PORT");
+                Console.Error.WriteLine("usage: UvMeterExample PORT | ble");
                 return 2;
             }
             try
             {
+                if (args[0] == "ble")
+                    return await RunBle();
                 using (var client = new UvMeterClient())
                 {
                     client.Open(args[0]);
@@ -30,6 +36,30 @@ namespace UvMeterExample
                 Console.Error.WriteLine("Error: " + ex.Message);
                 return 1;
             }
+        }
+
+        private static async Task<int> RunBle()
+        {
+            var service = new BLEService();
+            service.DeviceDiscovered += (sender, device) => Console.WriteLine("Found " + device);
+            Console.WriteLine(service.StateText + " Scanning for 3 s...");
+            await service.StartScanning(3000);
+            var first = service.BLEDevices.FirstOrDefault();
+            if (first == null)
+            {
+                Console.Error.WriteLine("No BLE device with the Nordic UART Service found");
+                return 1;
+            }
+            await service.ConnectAsync(first);
+            var stream = new BLESerialStream();
+            await stream.InitAsync(first);
+            using (var client = new UvMeterClient())
+            {
+                client.Initialize(stream);
+                Run(client);
+                client.Disconnect();
+            }
+            return 0;
         }
 
         private static void Run(UvMeterClient client)
