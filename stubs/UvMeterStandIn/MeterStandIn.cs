@@ -134,8 +134,7 @@ namespace UvMeterStandIn
                         body = data;
                         break;
                     default:
-                        var values = Enumerable.Range(0, count).Select(i => (ushort)(data[5 + i * 2] << 8 | data[6 + i * 2])).ToArray();
-                        WriteHolding(start, values);
+                        WriteHolding(start, Registers(data.Skip(5).Take(count * 2).ToArray()));
                         body = data.Take(4).ToArray();
                         break;
                 }
@@ -149,7 +148,7 @@ namespace UvMeterStandIn
 
         private static byte[] Pack(IEnumerable<ushort> regs)
         {
-            var bytes = regs.SelectMany(r => new[] { (byte)(r >> 8), (byte)r }).ToArray();
+            var bytes = Bytes(regs);
             return new[] { (byte)bytes.Length }.Concat(bytes).ToArray();
         }
 
@@ -266,14 +265,25 @@ namespace UvMeterStandIn
 
         private static ushort[] Image<T>(T value) where T : unmanaged
         {
-            var bytes = MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref value, 1)).ToArray();
-            return Enumerable.Range(0, bytes.Length / 2).Select(i => (ushort)(bytes[i * 2] << 8 | bytes[i * 2 + 1])).ToArray();
+            return Registers(MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref value, 1)).ToArray());
         }
 
         private static T FromImage<T>(IEnumerable<ushort> regs) where T : unmanaged
         {
-            var bytes = regs.SelectMany(r => new[] { (byte)(r >> 8), (byte)r }).ToArray();
-            return MemoryMarshal.Read<T>(bytes);
+            return MemoryMarshal.Read<T>(Bytes(regs));
+        }
+
+        /// <summary>
+        /// Two bytes to a register, the first one high.
+        /// </summary>
+        private static ushort[] Registers(byte[] bytes)
+        {
+            return Enumerable.Range(0, bytes.Length / 2).Select(i => (ushort)(bytes[i * 2] << 8 | bytes[i * 2 + 1])).ToArray();
+        }
+
+        private static byte[] Bytes(IEnumerable<ushort> regs)
+        {
+            return regs.SelectMany(r => new[] { (byte)(r >> 8), (byte)r }).ToArray();
         }
     }
 }
