@@ -204,9 +204,8 @@ namespace SolroVan.SerialStream.BleAdaptor
                     }
                 }
                 timeout = ReadTimeout - sw.ElapsedMilliseconds;
-                // The loop only runs after at least one wake with data, so bytes is not empty
-                // here.
-                if (bytes.Last() == 0x0a || timeout <= 0)
+                // A wake on a stale signal can find nothing queued; an empty bytes waits on.
+                if (bytes.LastOrDefault() == 0x0a || timeout <= 0)
                 {
                     break;
                 }

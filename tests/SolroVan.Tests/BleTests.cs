@@ -161,6 +161,12 @@ namespace SolroVan.Tests
             var watch = Stopwatch.StartNew();
             Assert.Equal("part", stream.ReadLine());
             Assert.InRange(watch.ElapsedMilliseconds, 900, 1500);
+            far.Write("queued\n");
+            Thread.Sleep(300);
+            Assert.Equal("queued", stream.ReadLine());
+            writer = Task.Run(() => { Thread.Sleep(100); far.Write("next\n"); });
+            Assert.Equal("next", stream.ReadLine());
+            await writer;
             stream.Dispose();
         }
 
