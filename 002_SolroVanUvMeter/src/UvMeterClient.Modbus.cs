@@ -128,12 +128,12 @@ namespace SolroVan.UvMeter
         {
             if (_master == null) throw new InvalidOperationException();
 
-            // The async write uses 125-register blocks, unlike the 120 in the sync version.
-            for (ushort offset = 0; offset < regs.Length; offset += 125)
+            // The async write uses the same 120-register blocks as the sync version.
+            for (ushort offset = 0; offset < regs.Length; offset += 120)
             {
                 var n = (ushort)(regs.Length - offset);
-                if (n > 125)
-                    n = 125;
+                if (n > 120)
+                    n = 120;
 
                 await _master.WriteMultipleRegistersAsync(_slave, (ushort)(address + offset), regs.Skip(offset).Take(n).ToArray());
             }
