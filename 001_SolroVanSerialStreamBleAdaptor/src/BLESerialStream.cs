@@ -125,7 +125,7 @@ namespace SolroVan.SerialStream.BleAdaptor
             }
         }
 
-        public async void Dispose()
+        public void Dispose()
         {
             // Notifications are stopped only while still connected; after a drop the handler is
             // still detached below.
@@ -133,9 +133,9 @@ namespace SolroVan.SerialStream.BleAdaptor
             {
                 if (_txCh != null)
                 {
-                    await _txCh.StopUpdatesAsync();
+                    _txCh.StopUpdatesAsync().GetAwaiter().GetResult();
                 }
-                await this._adapter.DisconnectDeviceAsync(this._device.Device);
+                this._adapter.DisconnectDeviceAsync(this._device.Device).GetAwaiter().GetResult();
                 this._device = null;
             }
             if(this._txCh != null)
@@ -146,6 +146,7 @@ namespace SolroVan.SerialStream.BleAdaptor
             // Without this, the shared adapter would keep this instance alive and keep raising its
             // lost-connection event.
             this._adapter.DeviceConnectionLost -= OnDeviceConnectionLost;
+            this._receivedEvent.Dispose();
         }
 
         public async Task DisconnectAsync()
@@ -276,7 +277,7 @@ namespace SolroVan.SerialStream.BleAdaptor
             return i;
         }
 
-        public async void Write(byte[] buffer, int offset, int count)
+        public void Write(byte[] buffer, int offset, int count)
         {
             if (_rxCh == null)
             {
@@ -287,7 +288,7 @@ namespace SolroVan.SerialStream.BleAdaptor
             {
                 // The slice is copied so only count bytes starting at offset go to the RX
                 // characteristic.
-                if (await _rxCh.WriteAsync(buffer.Skip(offset).Take(count).ToArray()) != 0)
+                if (_rxCh.WriteAsync(buffer.Skip(offset).Take(count).ToArray()).GetAwaiter().GetResult() != 0)
                 {
                     DebugMessage("BLESerialStream Failed to write");
                 }

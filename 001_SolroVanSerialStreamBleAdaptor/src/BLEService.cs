@@ -275,6 +275,7 @@ namespace SolroVan.SerialStream.BleAdaptor
         private void OnScanTimeoutElapsed(object sender, System.EventArgs e)
         {
             DebugMessage("Adapter_ScanTimeoutElapsed");
+            this.IsScanning = false;
             this._scanStopedHandler?.Invoke(this, StopReason.TimeoutElapsed);
         }
 

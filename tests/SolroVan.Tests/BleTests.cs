@@ -69,6 +69,8 @@ namespace SolroVan.Tests
             service.ScanStoped += (s, reason) => events.Add(reason.ToString());
             await service.StartScanning(100);
             Assert.Contains(service.BLEDevices, d => d.DeviceId == id);
+            Assert.False(service.IsScanning);
+            await service.StopScanning();
             var scan = service.StartScanning(10000);
             await service.StopScanning();
             await scan;
@@ -138,6 +140,7 @@ namespace SolroVan.Tests
             stream.ReadTimeout = 200;
             Assert.Equal(0, stream.Read(buffer, 0, 1));
             stream.Dispose();
+            Assert.Throws<InvalidOperationException>(() => new BLESerialStream().Write(buffer, 0, 1));
         }
 
         [Fact]
