@@ -377,7 +377,7 @@ namespace SolroVan.UvMeter
             await DeleteRecordRangeAsync(1, -1);   // -1 表示清空
         }
 
-        #region Parser
+        #region Settings
 
         /// <summary>
         /// 获取仪器工作通道
@@ -490,6 +490,6 @@ namespace SolroVan.UvMeter
             // to get a byte offset.
             scale = ToSingle(regs, 2);
         }
-        #endregion Parser
+        #endregion Settings
     }
 }
