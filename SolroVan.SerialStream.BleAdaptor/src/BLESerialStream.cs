@@ -37,8 +37,8 @@ namespace SolroVan.SerialStream.BleAdaptor
         /// </summary>
         public static readonly Guid UuidNordicUartService = new Guid("6E400001-B5A3-F393-E0A9-E50E24DCCA9E");
 
-        private EventHandler<EventArgs> _connectinLostHandler;
-        public event EventHandler<EventArgs> ConnectionLost { add { this._connectinLostHandler += value; } remove { this._connectinLostHandler -= value; } }
+        private EventHandler<EventArgs> _connectionLostHandler;
+        public event EventHandler<EventArgs> ConnectionLost { add { this._connectionLostHandler += value; } remove { this._connectionLostHandler -= value; } }
 
         private ConcurrentQueue<byte> _receivingQueue = new ConcurrentQueue<byte>();
         /// <summary>
@@ -334,7 +334,7 @@ namespace SolroVan.SerialStream.BleAdaptor
             if (deviceId == currentDevice)
             {
                 DebugMessage("Device(" + e.Device.Name + ") connection lost");
-                _connectinLostHandler?.Invoke(sender, EventArgs.Empty);
+                _connectionLostHandler?.Invoke(sender, EventArgs.Empty);
             }
         }
 

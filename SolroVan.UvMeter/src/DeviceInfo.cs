@@ -12,7 +12,7 @@ namespace SolroVan.UvMeter
         /// </summary>
         internal DeviceInfo(Raw.RawDeviceInfo info)
         {
-            ModelName = info.ModeName;
+            ModelName = info.ModelName;
             SN = info.Sn;
             SoftwareVersion = info.SoftwareVersion;
             HardwareVersion = info.HardwareVersion;

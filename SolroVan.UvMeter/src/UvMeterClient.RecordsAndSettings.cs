@@ -335,12 +335,12 @@ namespace SolroVan.UvMeter
         /// id = 1...n
         /// count = -1 会清空 startId 之后的所有记录
         /// </summary>
-        public void DeleteRecordRange(int startId, int endId)
+        public void DeleteRecordRange(int startId, int count)
         {
             if (_master == null) throw new InvalidOperationException(Resources.NotConnected);
 
-            // Writes start and end as two adjacent registers in one request, each byte-swapped.
-            _master.WriteMultipleRegisters(_slave, REG_HOLDING_RECORD_BATCH_DELETE, new ushort[] { ToModbusOrder((ushort)startId), ToModbusOrder((ushort)endId) });
+            // Writes start and count as two adjacent registers in one request, each byte-swapped.
+            _master.WriteMultipleRegisters(_slave, REG_HOLDING_RECORD_BATCH_DELETE, new ushort[] { ToModbusOrder((ushort)startId), ToModbusOrder((ushort)count) });
             if (!WaitReady(1000))
                 throw new ExecutionException();
         }
@@ -353,8 +353,6 @@ namespace SolroVan.UvMeter
         public async Task DeleteRecordRangeAsync(int startId, int count)
         {
             if (_master == null) throw new InvalidOperationException(Resources.NotConnected);
-            // The second register here takes a count, where the sync form takes an end id; both go
-            // to the same two registers.
             await _master.WriteMultipleRegistersAsync(_slave, REG_HOLDING_RECORD_BATCH_DELETE, new ushort[] { ToModbusOrder((ushort)startId), ToModbusOrder((ushort)count) });
             if (!await WaitReadyAsync(1000))
                 throw new ExecutionException();

@@ -45,7 +45,7 @@ namespace SolroVan.UvMeter.Raw
 
         public uint color_space_mask;
 
-        public string ModeName
+        public string ModelName
         {
             get
             {
