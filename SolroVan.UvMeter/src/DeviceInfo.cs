@@ -18,7 +18,7 @@ namespace SolroVan.UvMeter
             HardwareVersion = info.HardwareVersion;
             ProbeNumber = info.ProbeNumber;
             // ModelCode and ProductFamily keep the raw bytes as read; IsLuminanceMeter and
-            // IsLuxMeter on the client test ProductFamily against 2 and 1.
+            // IsLuxMeter on the client test ProductFamily against the ProductFamily codes.
             ModelCode = info.model;
             ProductFamily = info.family;
         }

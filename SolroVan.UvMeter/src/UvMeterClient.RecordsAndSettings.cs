@@ -1,3 +1,4 @@
+using SolroVan.Photometer.Data;
 using SolroVan.UvMeter.Lang;
 using NModbus;
 using NModbus.IO;
@@ -95,12 +96,12 @@ namespace SolroVan.UvMeter
         /// <summary>
         /// 判断设备是否为亮度计
         /// </summary>
-        public bool IsLuminanceMeter => _deviceInfo.ProductFamily == 2;
+        public bool IsLuminanceMeter => _deviceInfo.ProductFamily == (byte)ProductFamily.LuminanceMeter;
 
         /// <summary>
         /// 判断设备是否为照度计
         /// </summary>
-        public bool IsLuxMeter => _deviceInfo.ProductFamily == 1;
+        public bool IsLuxMeter => _deviceInfo.ProductFamily == (byte)ProductFamily.LuxMeter;
 
         /// <summary>
         /// 获取记录数量
@@ -486,7 +487,7 @@ namespace SolroVan.UvMeter
             offset = ToSingle(regs, 0);
             // Scale starts two registers after offset, and ToSingle multiplies the offset by two
             // to get a byte offset.
-            scale = ToSingle(regs, 2);
+            scale = ToSingle(regs, MB_REG_HOLDING_TEMP_OFFSET_NREGS);
         }
         #endregion Settings
     }

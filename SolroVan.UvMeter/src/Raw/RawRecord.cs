@@ -17,8 +17,8 @@ namespace SolroVan.UvMeter.Raw
         public const byte LUMINANCE_FLAG_BITOFFSET_POS = 16;
 
         public const uint RECORD_TYPE_MASK = 0xF;
-        public const uint WAVELENGTH_RANGE_MASK = 0xFu << 8;
-        public const uint LUMINANCE_FLAG_MASK = 1u << 16;
+        public const uint WAVELENGTH_RANGE_MASK = 0xFu << WAVELENGTH_RANGE_BITOFFSET_POS;
+        public const uint LUMINANCE_FLAG_MASK = 1u << LUMINANCE_FLAG_BITOFFSET_POS;
 
         /// <summary>
         /// Bits 0-3 hold the record type, bits 8-11 a wavelength range, and bit 16 the luminance

@@ -17,8 +17,8 @@ namespace SolroVan.UvMeter.Raw
         public const byte LUMINANCE_FLAG_BITOFFSET_POS = 16;
 
         public const uint RECORD_TYPE_MASK = 0xF;
-        public const uint WAVELENGTH_RANGE_MASK = 0xFu << 8;
-        public const uint LUMINANCE_FLAG_MASK = 1u << 16;
+        public const uint WAVELENGTH_RANGE_MASK = 0xFu << WAVELENGTH_RANGE_BITOFFSET_POS;
+        public const uint LUMINANCE_FLAG_MASK = 1u << LUMINANCE_FLAG_BITOFFSET_POS;
 
         /// <summary>
         /// Bit 0-3 record type, bits 8-11 wavelength range, bit 16 luminance flag, as in RawRecord.
