@@ -57,21 +57,10 @@ namespace SolroVan.SerialStream.BleAdaptor
         public async Task InitAsync(string deviceId)
         {
             DebugMessage("Starting connecting to " + deviceId);
-            try
-            {
-                IDevice connectedDevice = await _adapter.ConnectToKnownDeviceAsync(Guid.Parse(deviceId));
-                // A larger MTU lets one notification carry more than the default 20 payload bytes.
-                await connectedDevice.RequestMtuAsync(512);
-                await InitAsync(new BLEDevice(connectedDevice));
-            }
-            catch (DeviceConnectionException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                throw;
-            }
+            IDevice connectedDevice = await _adapter.ConnectToKnownDeviceAsync(Guid.Parse(deviceId));
+            // A larger MTU lets one notification carry more than the default 20 payload bytes.
+            await connectedDevice.RequestMtuAsync(512);
+            await InitAsync(new BLEDevice(connectedDevice));
         }
 
         public async Task InitAsync(BLEDevice device)
@@ -153,14 +142,7 @@ namespace SolroVan.SerialStream.BleAdaptor
         {
             if (Device.Device.State == DeviceState.Connected)
             {
-                try
-                {
-                    await _adapter.DisconnectDeviceAsync(Device.Device);
-                }
-                catch (Exception ex)
-                {
-                    throw;
-                }
+                await _adapter.DisconnectDeviceAsync(Device.Device);
             }
         }
 

@@ -143,26 +143,14 @@ namespace SolroVan.UvMeter
 
         private static SerialPortAdapter CreateAdapter(string portName)
         {
-            var parity = Parity.None;
-            var data = 8;
             // 8 data bits, no parity, two stop bits at 115200 baud; the meter link must use the
             // same framing.
-            var stopBits = StopBits.Two;
-            var bandRate = 115200;
-            var serial = new SerialPort(portName, bandRate, parity, data, stopBits);
+            var serial = new SerialPort(portName, 115200, Parity.None, 8, StopBits.Two);
             serial.Handshake = Handshake.RequestToSend;
             // A read waits up to 5 s, so an unresponsive meter raises TimeoutException instead of
             // blocking.
             serial.ReadTimeout = 5000;
-            try
-            {
-                serial.Open();
-            }
-            catch
-            {
-                // The rethrow leaves the open failure unchanged for the caller.
-                throw;
-            }
+            serial.Open();
             return new SerialPortAdapter(serial);
         }
 

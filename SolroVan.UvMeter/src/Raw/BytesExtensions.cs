@@ -76,7 +76,6 @@ namespace SolroVan.UvMeter.Raw
         /// </summary>
         public unsafe static string BytePtrToString(byte* bytes, int size)
         {
-            var span = new Span<byte>(bytes, size);
             int count = 0;
             for (; count < size; count++)
             {
