@@ -150,14 +150,14 @@ namespace SolroVan.Tests
             using var far = OpenFarEnd(pty);
             var stream = await OpenStream(pty);
             stream.ReadTimeout = 1000;
-            var writer = Task.Run(() =>
+            var writer = Task.Factory.StartNew(() =>
             {
                 foreach (var piece in new[] { "ab", "cd", "ef", "gh", "ij\n" })
                 {
                     far.Write(piece);
                     Thread.Sleep(150);
                 }
-            });
+            }, TaskCreationOptions.LongRunning);
             Assert.Equal("abcdefghij", stream.ReadLine());
             await writer;
             far.Write("part");
@@ -167,7 +167,7 @@ namespace SolroVan.Tests
             far.Write("queued\n");
             Thread.Sleep(300);
             Assert.Equal("queued", stream.ReadLine());
-            writer = Task.Run(() => { Thread.Sleep(100); far.Write("next\n"); });
+            writer = Task.Factory.StartNew(() => { Thread.Sleep(100); far.Write("next\n"); }, TaskCreationOptions.LongRunning);
             Assert.Equal("next", stream.ReadLine());
             await writer;
             stream.Dispose();

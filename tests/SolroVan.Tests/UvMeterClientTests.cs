@@ -142,8 +142,12 @@ namespace SolroVan.Tests
             client.Open(pty.Port);
             client.Measure(5000);
             var wait = client.WaitReadyAsync(10000);
-            Thread.Sleep(300);
-            client.CancelWaiting();
+            // A cancel that comes before the wait starts is cleared by it, so it is repeated.
+            while (!wait.IsCompleted)
+            {
+                Thread.Sleep(100);
+                client.CancelWaiting();
+            }
             await Assert.ThrowsAsync<OperationCanceledException>(() => wait);
             Assert.Throws<TimeoutException>(() => client.WaitReady(200));
         }
